@@ -27,7 +27,7 @@ namespace DependencyInstaller
     public static class VisualCppRedistributable2015Installer
     {
         const int MinimumMinorVersion = 22;
-        const string DownloadUrl = "https://aka.ms/vs/16/release/vc_redist.x64.exe";
+        static string DownloadUrl => Environment.GetEnvironmentVariable("ELTADOR_VCREDIST_URL") ?? "https://aka.ms/vs/16/release/vc_redist.x64.exe";
         const string ExeFileName = "vc_redist.x64.exe";
         const int NewerVersionExitCode = 1638;
 
