@@ -20,10 +20,15 @@ namespace EltadorLoader.Tests
     {
         static readonly string BaseDir = AppDomain.CurrentDomain.BaseDirectory;
         const string RuntimeKey = @"Software\Microsoft\VisualStudio\14.0\VC\Runtimes\x64";
-        // Throwaway folders that the test project's run settings give this process and the loader it starts
+        // The throwaway temp folder that the test project's run settings give this process and the loader it starts
         static readonly string TempDir = Path.GetTempPath();
-        static readonly string RegistryDir = Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH")
-            ?? throw new InvalidOperationException("MONO_REGISTRY_PATH is not set: run the tests with dotnet test");
+
+        static LoaderTests()
+        {
+            // Without the run settings these tests would write the machine's own registry
+            if (Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH") == null)
+                throw new InvalidOperationException("MONO_REGISTRY_PATH is not set: run the tests with dotnet test");
+        }
 
         [Fact]
         public void StartUnpacksEltadorAndStartsItFromBin64()
