@@ -112,9 +112,9 @@ namespace StandaloneLoader
                     var path = Path.Combine(destPath, relativePath);
                     var fileInfo = new FileInfo(path);
 
-                    var hashLength = long.Parse(parts[1]);
+                    var fileLength = long.Parse(parts[1]);
 
-                    if (!fileInfo.Exists || fileInfo.Length != hashLength)
+                    if (!fileInfo.Exists || fileInfo.Length != fileLength)
                     {
                         return false;
                     }
